@@ -62,9 +62,23 @@ namespace HotelPlugin.Tests {
         }
 
         [Fact]
-        public void GetConfigFilePath_WithABlankPath_UsesTheApplicationBaseDirectory() {
+        public void Load_ReplacesTheDefaultBookingSources_AndKeepsRolesCaseInsensitive() {
+            var config = new HotelPluginConfig { BookingSources = new List<string> { "Walk-in", "Phone" } };
+            config.UserRoles["Alice"] = "Admin";
+            HotelConfigService.Save(DbPath, config);
+
+            var loaded = HotelConfigService.Load(DbPath);
+
+            Assert.Equal(new[] { "Walk-in", "Phone" }, loaded.BookingSources);
+            Assert.Equal("Admin", loaded.UserRoles["ALICE"]);
+        }
+
+        [Theory]
+        [InlineData(" ")]
+        [InlineData("company.bdb")]
+        public void GetConfigFilePath_WithNoDirectory_UsesTheApplicationBaseDirectory(string companyDbPath) {
             Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hotel_config.json"),
-                HotelConfigService.GetConfigFilePath(" "));
+                HotelConfigService.GetConfigFilePath(companyDbPath));
         }
     }
 

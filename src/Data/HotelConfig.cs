@@ -16,6 +16,7 @@ namespace HotelPlugin.Data {
     public string DefaultCheckInTime { get; set; } = "14:00";
     public string DefaultCheckOutTime { get; set; } = "11:00";
     public bool AutoDirtyOnCheckOut { get; set; } = true;
+    [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
     public List<string> BookingSources { get; set; } = new List<string> {
     "Walk-in", "Phone", "Booking.com", "MakeMyTrip", "Airbnb", "Agoda", "Other"
   };
@@ -37,7 +38,7 @@ namespace HotelPlugin.Data {
       string dir = !string.IsNullOrWhiteSpace(companyDbPath)
         ? Path.GetDirectoryName(companyDbPath)
         : AppDomain.CurrentDomain.BaseDirectory;
-      return Path.Combine(dir ?? AppDomain.CurrentDomain.BaseDirectory, ConfigFileName);
+      return Path.Combine(string.IsNullOrEmpty(dir) ? AppDomain.CurrentDomain.BaseDirectory : dir, ConfigFileName);
     }
 
     /// <summary>Loads the config stored beside the company database; a missing
