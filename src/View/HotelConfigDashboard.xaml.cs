@@ -447,8 +447,8 @@ namespace HotelPlugin.View
             {
                 if (cn.State != ConnectionState.Open) cn.Open();
                 // Stay products are excluded and items with no group are included. At most 200
-                // items are loaded, by name.
-                var items = cn.Query<dynamic>(@"SELECT i.Id, i.name, COALESCE(r.rate, 0) AS rate FROM Items i LEFT JOIN Item_rates r ON r.Item_Id = i.Id WHERE i.is_deleted = 0   AND COALESCE(i.group_Id, 0) NOT IN (SELECT Id FROM Item_groups WHERE is_deleted = 0 AND LOWER(TRIM(COALESCE(packing_label, ''))) IN ('room', 'rooms')) GROUP BY i.Id, i.name ORDER BY i.name LIMIT 200;").ToList();
+                // items are loaded, by name, each with the rate of its first price row.
+                var items = cn.Query<dynamic>(@"SELECT i.Id, i.name, COALESCE((SELECT r.rate FROM Item_rates r WHERE r.item_Id = i.Id ORDER BY r.price_Id LIMIT 1), 0) AS rate FROM Items i WHERE i.is_deleted = 0   AND COALESCE(i.group_Id, 0) NOT IN (SELECT Id FROM Item_groups WHERE is_deleted = 0 AND LOWER(TRIM(COALESCE(packing_label, ''))) IN ('room', 'rooms')) ORDER BY i.name LIMIT 200;").ToList();
                 foreach (var it in items)
                 {
                     CatalogItems.Add(new CatalogItemRow
