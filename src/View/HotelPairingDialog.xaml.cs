@@ -44,7 +44,10 @@ namespace HotelPlugin.View {
                     // A blank code from the manager falls through to the store code in the pairing
                     // bridge's current cache.
                     if (string.IsNullOrWhiteSpace(storeCode)) {
-                        var bridgeType = Type.GetType("InventoryPlus.Services.Rest.Security.WebRtcPairingBridge, InventoryPlus");
+                        var bridgeType = Type.GetType("InventoryPlus.Services.Rest.Security.WebRtcPairingBridge, InventoryPlus")
+                                        ?? AppDomain.CurrentDomain.GetAssemblies()
+                                           .Select(a => a.GetType("InventoryPlus.Services.Rest.Security.WebRtcPairingBridge", false))
+                                           .FirstOrDefault(t => t != null);
                         var bridgeInstance = bridgeType?.GetProperty("Instance")?.GetValue(null);
                         var currentCache = bridgeInstance?.GetType().GetProperty("CurrentPairingCache")?.GetValue(bridgeInstance);
                         storeCode = currentCache?.GetType().GetProperty("StoreCode")?.GetValue(currentCache) as string;
