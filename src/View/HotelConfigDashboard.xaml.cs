@@ -201,10 +201,11 @@ namespace HotelPlugin.View
 
                     string roomTypeFld = ((string)row.splFld2 ?? "").Trim();
                     // splFld2 holds "Category|Gender", for example "Deluxe|Female" gives Deluxe
-                    // and Female. An empty field gives Standard and Mixed.
-                    string[] splitFld = roomTypeFld.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
-                    string category = splitFld.Length > 0 ? splitFld[0].Trim() : "Standard";
-                    string dormGender = splitFld.Length > 1 ? splitFld[1].Trim() : "Mixed";
+                    // and Female. A blank part gives Standard or Mixed, so "|Female" gives
+                    // Standard and Female.
+                    string[] splitFld = roomTypeFld.Split('|');
+                    string category = splitFld[0].Trim().Length > 0 ? splitFld[0].Trim() : "Standard";
+                    string dormGender = splitFld.Length > 1 && splitFld[1].Trim().Length > 0 ? splitFld[1].Trim() : "Mixed";
 
                     string rawHk = ((string)row.splFld3 ?? "").Trim();
                     // Unknown or empty housekeeping text loads as Clean.
