@@ -241,6 +241,7 @@ namespace HotelPlugin
         private NotifyIcon _notifyIcon;
         private ContextMenuStrip _contextMenu;
         private Thread _trayThread;
+        private readonly ApplicationContext _trayContext = new ApplicationContext();
         private Icon _currentCustomIcon; // tracked so Dispose can release the HICON
         private bool _disposed;
 
@@ -299,8 +300,8 @@ namespace HotelPlugin
                 _notifyIcon.DoubleClick += (s, e) => ShowPairingWindow();
 
                 // Runs a message loop with no form so menu and icon clicks are processed; it
-                // returns once ExitThread is called for this thread.
-                Application.Run();
+                // returns once Dispose exits the tray context, from any thread.
+                Application.Run(_trayContext);
             }
             catch { }
         }
@@ -445,8 +446,8 @@ namespace HotelPlugin
                     _currentCustomIcon.Dispose();
                 }
                 
-                // Exit Windows Forms ApplicationContext loop safely
-                Application.ExitThread();
+                // Ends the tray thread's message loop, not the caller's
+                _trayContext.ExitThread();
             }
             catch { }
         }
