@@ -63,7 +63,7 @@ namespace HotelPlugin.View {
                 }
 
                 // Get local server port
-                int port = 0x2382; // Default 9090
+                int port = 9090; // Default
                 try {
                     var globalType = Type.GetType("Business.Data.Common.GlobalProperty, Business")
                                    ?? AppDomain.CurrentDomain.GetAssemblies()
