@@ -148,7 +148,7 @@ namespace HotelPlugin.View
             {
                 if (cn.State != ConnectionState.Open) cn.Open();
 
-                // ITEM LOOKUP: Load only stay products. Regular stock items created by the
+                // Load only stay products. Regular stock items created by the
                 // POS resource master are also Item_rates/packing rows, but they are products,
                 // not selectable resources, and must not appear as available rooms.
                 var items = cn.Query<dynamic>(@"
@@ -193,7 +193,6 @@ namespace HotelPlugin.View
                 {
                     long locId = (long)row.Id;
 
-                    // LOAD EXPLICIT CATEGORY FROM DATABASE
                     string rawType = ((string)row.splFld1 ?? "").Trim();
                     // Any type outside the four combo values loads as ROOM, so the combo column
                     // always has a matching item.
@@ -303,7 +302,7 @@ namespace HotelPlugin.View
             TxtKpiRooms.Text = Rooms.Count.ToString();
 
             UserRoles.Clear();
-            var config2 = HotelConfigService.Load(DBHelper.Instance.DBCompanyNamePath);
+            var config = HotelConfigService.Load(DBHelper.Instance.DBCompanyNamePath);
             using (var cn = DBHelper.Instance.GetNewConnection())
             {
                 if (cn.State != ConnectionState.Open) cn.Open();
@@ -314,7 +313,7 @@ namespace HotelPlugin.View
                     string trimmed = u.Trim();
                     // Roles are looked up by the trimmed username. A user with no entry defaults
                     // to Front Desk.
-                    string role = (config2.UserRoles != null && config2.UserRoles.TryGetValue(trimmed, out var r)) ? r : "Front Desk";
+                    string role = (config.UserRoles != null && config.UserRoles.TryGetValue(trimmed, out var r)) ? r : "Front Desk";
                     UserRoles.Add(new UserRoleRow { Username = trimmed, PosRole = role });
                 }
             }
