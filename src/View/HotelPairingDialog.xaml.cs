@@ -28,12 +28,7 @@ namespace HotelPlugin.View {
                 // assembly. If the type or its members are absent, storeCode stays null, the empty
                 // catch swallows lookup errors, and the fallbacks below apply.
                 try {
-                    // The assembly-qualified lookup works only when the host assembly resolves by
-                    // name. Scanning the loaded assemblies finds the type when that lookup fails.
-                    var managerType = Type.GetType("InventoryPlus.Services.Rest.Security.ServerPairingManager, InventoryPlus") 
-                                     ?? AppDomain.CurrentDomain.GetAssemblies()
-                                        .Select(a => a.GetType("InventoryPlus.Services.Rest.Security.ServerPairingManager", false))
-                                        .FirstOrDefault(t => t != null);
+                    var managerType = FindHostType("InventoryPlus.Services.Rest.Security.ServerPairingManager", "InventoryPlus");
 
                     // Instance is read as a static property, so GetValue is given null as its
                     // target.
@@ -44,10 +39,7 @@ namespace HotelPlugin.View {
                     // A blank code from the manager falls through to the store code in the pairing
                     // bridge's current cache.
                     if (string.IsNullOrWhiteSpace(storeCode)) {
-                        var bridgeType = Type.GetType("InventoryPlus.Services.Rest.Security.WebRtcPairingBridge, InventoryPlus")
-                                        ?? AppDomain.CurrentDomain.GetAssemblies()
-                                           .Select(a => a.GetType("InventoryPlus.Services.Rest.Security.WebRtcPairingBridge", false))
-                                           .FirstOrDefault(t => t != null);
+                        var bridgeType = FindHostType("InventoryPlus.Services.Rest.Security.WebRtcPairingBridge", "InventoryPlus");
                         var bridgeInstance = bridgeType?.GetProperty("Instance")?.GetValue(null);
                         var currentCache = bridgeInstance?.GetType().GetProperty("CurrentPairingCache")?.GetValue(bridgeInstance);
                         storeCode = currentCache?.GetType().GetProperty("StoreCode")?.GetValue(currentCache) as string;
@@ -65,10 +57,7 @@ namespace HotelPlugin.View {
                 // Get local server port
                 int port = 9090; // Default
                 try {
-                    var globalType = Type.GetType("Business.Data.Common.GlobalProperty, Business")
-                                   ?? AppDomain.CurrentDomain.GetAssemblies()
-                                      .Select(a => a.GetType("Business.Data.Common.GlobalProperty", false))
-                                      .FirstOrDefault(t => t != null);
+                    var globalType = FindHostType("Business.Data.Common.GlobalProperty", "Business");
                     var instance = globalType?.GetProperty("Instance")?.GetValue(null);
                     var companySettings = instance?.GetType().GetProperty("CompanySettings")?.GetValue(instance);
                     if (companySettings != null) {
@@ -97,6 +86,17 @@ namespace HotelPlugin.View {
             } catch (Exception ex) {
                 TxtUrl.Text = "Error generating pairing info: " + ex.Message;
             }
+        }
+
+        /// <summary>
+        /// The assembly-qualified lookup works only when the host assembly resolves by name.
+        /// Scanning the loaded assemblies finds the type when that lookup fails.
+        /// </summary>
+        private static Type FindHostType(string typeName, string assemblyName) {
+            return Type.GetType(typeName + ", " + assemblyName)
+                   ?? AppDomain.CurrentDomain.GetAssemblies()
+                      .Select(a => a.GetType(typeName, false))
+                      .FirstOrDefault(t => t != null);
         }
 
         private static string GetLocalIpAddress() {
